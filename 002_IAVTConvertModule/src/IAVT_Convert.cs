@@ -220,7 +220,7 @@ namespace IAVT_Convert_Module
 			// The new ID is one above the highest ID below 998; IDs of 998 and up are skipped. An
 			// empty list makes Max throw. The song uses three score IDs: songscore, songscore+1
 			// and songscore+2.
-			int songid = mainSongs.Where(item => item.ID < 998).Max(item => item.ID) + 1, songscore = Convert.ToInt32(mainSongs.Max(item => item.Score_ID_Hard)) + 1;
+			int songid = mainSongs.Where(item => item.ID < 998).Max(item => item.ID) + 1, songscore = mainSongs.Max(item => Convert.ToInt32(item.Score_ID_Hard)) + 1;
 			IAVT_SONG_PARAM modSong = new IAVT_SONG_PARAM()
 			{
 				ID = songid,

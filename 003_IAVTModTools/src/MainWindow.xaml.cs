@@ -590,8 +590,9 @@ namespace IAVT_Mod_Tools
             string songName = Path.GetFileNameWithoutExtension(videoFile);
 
             CreateDirStructure(songName);
-            // These destinations are relative, so they resolve against the process's current
-            // directory, not APP_PATH, where CreateDirStructure builds the folders.
+            // The destinations are resolved under APP_PATH, where CreateDirStructure builds the
+            // folders, not against the process's current directory.
+            songName = APP_PATH + songName;
             File.Move(TEMP_PATH + "song_list_param.csv", songName + "\\resource\\common\\boot\\song_list_param.csv");
             File.Move(TEMP_PATH + "song_list_param_nico.csv", songName + "\\resource\\common\\boot\\song_list_param_nico.csv");
             File.Move(TEMP_PATH + "d2a_text_jp.u16", songName + "\\resource\\common\\d2anime\\d2a_text_jp.u16");
