@@ -318,13 +318,18 @@ namespace IAVT_Convert_Module
 
 			try
 			{
-				Stream pSource = request.GetResponse().GetResponseStream();
-				// The response is opened before the delete, so a failed request leaves the old
-				// local file in place.
-				File.Delete(path + "\\" + file.Substring(file.LastIndexOf('/') + 1));
-				FileStream nSource = File.Create(path + "\\" + file.Substring(file.LastIndexOf('/') + 1));
-				pSource.CopyTo(nSource);
-				nSource.Close();
+				// Closing the response closes its stream and the connection with it.
+				using (WebResponse response = request.GetResponse())
+				{
+					Stream pSource = response.GetResponseStream();
+					// The response is opened before the delete, so a failed request leaves the old
+					// local file in place.
+					File.Delete(path + "\\" + file.Substring(file.LastIndexOf('/') + 1));
+					using (FileStream nSource = File.Create(path + "\\" + file.Substring(file.LastIndexOf('/') + 1)))
+					{
+						pSource.CopyTo(nSource);
+					}
+				}
 			}
 			catch (WebException)
 			{

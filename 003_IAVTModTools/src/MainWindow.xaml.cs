@@ -50,15 +50,16 @@ namespace IAVT_Mod_Tools
             {
                 case System.Windows.Forms.DialogResult.OK:
                     // The full path is kept for processing, while the box shows only the file
-                    // name. On cancel the text is cleared but the previously stored path remains
-                    // in use.
+                    // name. On cancel both the text and the stored path are cleared.
                     videoFile = f.FileName;
                     videoPath.Text = f.SafeFileName;
                     break;
                 case System.Windows.Forms.DialogResult.Cancel:
+                    videoFile = null;
                     videoPath.Text = null;
                     break;
                 default:
+                    videoFile = null;
                     videoPath.Text = null;
                     break;
             }
@@ -79,9 +80,11 @@ namespace IAVT_Mod_Tools
                     texturePath.Text = f.SafeFileName;
                     break;
                 case System.Windows.Forms.DialogResult.Cancel:
+                    textureFile = null;
                     texturePath.Text = null;
                     break;
                 default:
+                    textureFile = null;
                     texturePath.Text = null;
                     break;
             }
@@ -102,9 +105,11 @@ namespace IAVT_Mod_Tools
                     audioPreviewPath.Text = f.SafeFileName;
                     break;
                 case System.Windows.Forms.DialogResult.Cancel:
+                    audioFile = null;
                     audioPreviewPath.Text = null;
                     break;
                 default:
+                    audioFile = null;
                     audioPreviewPath.Text = null;
                     break;
             }
@@ -151,6 +156,7 @@ namespace IAVT_Mod_Tools
                 OutConsole(line);
             }
             at9.WaitForExit();
+            at9.Close();
             OutConsole("Done!");
         }
 
@@ -168,6 +174,7 @@ namespace IAVT_Mod_Tools
             texTool.StartInfo.Arguments = "\"" + filename + "\" \"" + TEMP_PATH + "texture.gxt\"";
             texTool.Start();
             texTool.WaitForExit();
+            texTool.Close();
             OutConsole("Done!");
         }
 
@@ -210,8 +217,13 @@ namespace IAVT_Mod_Tools
                 OutConsole(line);
             }
             at9.WaitForExit();
-            // This runs even if at9tool produced nothing, so the caller sees the failure only
-            // through AFS2Worker.
+            at9.Close();
+            // A missing AT9 file means at9tool failed. The caller sees it by the missing .awb.
+            if (!File.Exists(TEMP_PATH + "audio.at9"))
+            {
+                OutConsole("\r\nat9tool conversion failed!");
+                return;
+            }
             AFS2Worker.create_afs2(TEMP_PATH + "audio.at9", output);
             OutConsole("Done!");
         }
@@ -251,6 +263,7 @@ namespace IAVT_Mod_Tools
             }
 
             x264.WaitForExit();
+            x264.Close();
             // A missing output file is the only failure signal checked. The tool's exit code is
             // not read.
             if (!File.Exists(TEMP_PATH + "video.264"))
@@ -277,6 +290,7 @@ namespace IAVT_Mod_Tools
             }
 
             x264.WaitForExit();
+            x264.Close();
             if (!File.Exists(TEMP_PATH + "audio.wav"))
             {
                 OutConsole("\r\nDemuxing failed!");
@@ -300,8 +314,7 @@ namespace IAVT_Mod_Tools
                 OutConsole(line);
             }
             x264.WaitForExit();
-            // Close releases the process handle. The earlier Process objects are replaced without
-            // being closed.
+            // Close releases the process handle, as after each earlier step.
             x264.Close();
             if (!File.Exists(TEMP_PATH + "video.usm"))
             {
@@ -351,6 +364,12 @@ namespace IAVT_Mod_Tools
                 }
 
                 at9tool(audioFile, true);
+
+                if (!File.Exists(TEMP_PATH + "audio.at9"))
+                {
+                    OutConsole("\r\nConversion failed!");
+                    return;
+                }
 
                 Directory.CreateDirectory(APP_PATH + "out");
                 if (File.Exists(APP_PATH + "out\\" + Path.GetFileNameWithoutExtension(audioFile) + ".at9"))
@@ -437,6 +456,12 @@ namespace IAVT_Mod_Tools
             if (String.IsNullOrEmpty(songName.Text) || String.IsNullOrEmpty(songArtist.Text) || String.IsNullOrEmpty(songBPM.Text))
             {
                 OutConsole("\r\n\r\nError: You must input song name, artist and BPM!");
+                return;
+            }
+
+            if (String.IsNullOrEmpty(videoFile) || String.IsNullOrEmpty(textureFile))
+            {
+                OutConsole("\r\n\r\nError: A song pack needs a video and a cover picture!");
                 return;
             }
 
@@ -559,8 +584,13 @@ namespace IAVT_Mod_Tools
                 // be converted before temp is cleared.
                 ConvertAudioToAFS2(TEMP_PATH + "audio.wav", true, songid);
             }
-            // If no texture was chosen, textureFile is null and goes to the tool as an empty
-            // quoted argument.
+            if (!File.Exists(TEMP_PATH + "M" + songid + "_preview.awb"))
+            {
+                wave.Close();
+                OutConsole("\r\nConversion failed!");
+                return;
+            }
+            // A texture was checked for above, so the tool always gets a file.
             iavt_gentextool(textureFile);
             // The reader stays open until here because its TotalTime is still needed. It is closed
             // afterwards to release the lock on audio.wav before temp is cleaned.
