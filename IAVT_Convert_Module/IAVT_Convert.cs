@@ -77,9 +77,9 @@ namespace IAVT_Convert_Module
 
 		private static string CreateDummyMID(int bpmVal, double lenVal)
 		{
-			// bps holds seconds per beat: bpm 120 gives 0.5 s, and a 10 s length gives 20
-			// intervals. With bpm 0 it becomes Infinity and intervals becomes 0.
-			double bps = 60 / Convert.ToDouble(bpmVal), intervals = Math.Floor(lenVal / bps);
+			// bpm 120 gives 0.5 s a beat, and a 10 s length gives 20 intervals. With bpm 0 the
+			// beat becomes Infinity and intervals becomes 0.
+			double secondsPerBeat = 60 / Convert.ToDouble(bpmVal), intervals = Math.Floor(lenVal / secondsPerBeat);
 			List<IAVT_MID> intList = new List<IAVT_MID>();
 			List<List<IAVT_MID>> fullList = new List<List<IAVT_MID>>();
 			IAVT_MID midLink = new IAVT_MID();
@@ -88,7 +88,7 @@ namespace IAVT_Convert_Module
 			// Each beat is 480 ticks. The entry added above marks tick 0 and time 0, so 20
 			// intervals produce 21 entries, with the last at tick 9600 and 10.0 s.
 			int tick = 480;
-			double dTime = bps;
+			double dTime = secondsPerBeat;
 			for (int i = 0; i < intervals; i++)
 			{
 				midLink = new IAVT_MID
@@ -106,7 +106,7 @@ namespace IAVT_Convert_Module
 
 				intList.Add(midLink);
 				tick += 480;
-				dTime += bps;
+				dTime += secondsPerBeat;
 			}
 			// The beats are wrapped in an outer array as one track.
 			fullList.Add(intList);
@@ -126,19 +126,19 @@ namespace IAVT_Convert_Module
 			FileStream nSource = new FileStream(TEMP_PATH + "M" + songid + "_D1_CRV.txt", FileMode.Create, FileAccess.ReadWrite);
 			try
 			{
-				Assembly dummy = Assembly.GetExecutingAssembly();
-				Stream pSource = dummy.GetManifestResourceStream("IAVT_Info_Creator.M000_D1_CRV.txt");
+				Assembly assembly = Assembly.GetExecutingAssembly();
+				Stream pSource = assembly.GetManifestResourceStream("IAVT_Info_Creator.M000_D1_CRV.txt");
 				pSource.CopyTo(nSource);
 				nSource.Close();
 
 				nSource = new FileStream(TEMP_PATH + "M" + songid + "_D2_CRV.txt", FileMode.Create, FileAccess.ReadWrite);
 				// The first resource stream has already been read to its end, so each copy opens a
 				// fresh stream.
-				dummy.GetManifestResourceStream("IAVT_Info_Creator.M000_D1_CRV.txt").CopyTo(nSource);
+				assembly.GetManifestResourceStream("IAVT_Info_Creator.M000_D1_CRV.txt").CopyTo(nSource);
 				nSource.Close();
 
 				nSource = new FileStream(TEMP_PATH + "M" + songid + "_D3_CRV.txt", FileMode.Create, FileAccess.ReadWrite);
-				dummy.GetManifestResourceStream("IAVT_Info_Creator.M000_D1_CRV.txt").CopyTo(nSource);
+				assembly.GetManifestResourceStream("IAVT_Info_Creator.M000_D1_CRV.txt").CopyTo(nSource);
 				nSource.Close();
 
 				pSource.Close();
@@ -255,13 +255,12 @@ namespace IAVT_Convert_Module
 			modSong.Score_ID_Hard = (songscore+2).ToString();
 			modSong.Staff_roll_flag = "0";
 
-			// This is the same object as modSong, not a copy. The main list must be written before
+			// The same object goes into both lists, not a copy. The main list must be written before
 			// Unlock_level becomes "999", or the main file would get that value too.
-			IAVT_SONG_PARAM nicoSong = modSong;
-			mainSongs.Add(nicoSong);
+			mainSongs.Add(modSong);
 			engine.WriteFile(TEMP_PATH + "song_list_param.csv",mainSongs);
-			nicoSong.Unlock_level = "999";
-			nicoSongs.Add(nicoSong);
+			modSong.Unlock_level = "999";
+			nicoSongs.Add(modSong);
 			nicoengine.WriteFile(TEMP_PATH + "song_list_param_nico.csv", nicoSongs);
 
 			//Write the U16 Text
