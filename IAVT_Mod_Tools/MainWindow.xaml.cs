@@ -274,23 +274,23 @@ namespace IAVT_Mod_Tools
             OutConsole("Done!");
 
             OutConsole("Demuxing video file with ffmpeg...");
-            x264 = new Process();
-            x264.StartInfo.CreateNoWindow = true;
-            x264.StartInfo.UseShellExecute = false;
-            x264.StartInfo.RedirectStandardError = true;
-            x264.StartInfo.FileName = APP_PATH + "tools\\ffmpeg.exe";
-            x264.StartInfo.Arguments = "-i \"" + filename + "\" \"" + TEMP_PATH + "audio.wav\"";
+            Process ffmpeg = new Process();
+            ffmpeg.StartInfo.CreateNoWindow = true;
+            ffmpeg.StartInfo.UseShellExecute = false;
+            ffmpeg.StartInfo.RedirectStandardError = true;
+            ffmpeg.StartInfo.FileName = APP_PATH + "tools\\ffmpeg.exe";
+            ffmpeg.StartInfo.Arguments = "-i \"" + filename + "\" \"" + TEMP_PATH + "audio.wav\"";
 
-            x264.Start();
-            Stderr = x264.StandardError;
+            ffmpeg.Start();
+            Stderr = ffmpeg.StandardError;
             while (!Stderr.EndOfStream)
             {
                 string line = Stderr.ReadLine();
                 OutConsole(line);
             }
 
-            x264.WaitForExit();
-            x264.Close();
+            ffmpeg.WaitForExit();
+            ffmpeg.Close();
             if (!File.Exists(TEMP_PATH + "audio.wav"))
             {
                 OutConsole("\r\nDemuxing failed!");
@@ -299,23 +299,23 @@ namespace IAVT_Mod_Tools
             OutConsole("Done!");
 
             OutConsole("Muxing into USM...");
-            x264 = new Process();
-            x264.StartInfo.CreateNoWindow = true;
-            x264.StartInfo.UseShellExecute = false;
-            x264.StartInfo.RedirectStandardOutput = true;
-            x264.StartInfo.FileName = Properties.Settings.Default.usmPath;
-            x264.StartInfo.Arguments = "-video00=\"" + TEMP_PATH + "video.264\" -out=\"" + TEMP_PATH + "video.usm\" -disp_size=960,544  -hca -hca_quality=4 -audio00=\"" + TEMP_PATH + "audio.wav\"";
+            Process medianoche = new Process();
+            medianoche.StartInfo.CreateNoWindow = true;
+            medianoche.StartInfo.UseShellExecute = false;
+            medianoche.StartInfo.RedirectStandardOutput = true;
+            medianoche.StartInfo.FileName = Properties.Settings.Default.usmPath;
+            medianoche.StartInfo.Arguments = "-video00=\"" + TEMP_PATH + "video.264\" -out=\"" + TEMP_PATH + "video.usm\" -disp_size=960,544  -hca -hca_quality=4 -audio00=\"" + TEMP_PATH + "audio.wav\"";
 
-            x264.Start();
-            System.IO.StreamReader Stdout = x264.StandardOutput;
+            medianoche.Start();
+            System.IO.StreamReader Stdout = medianoche.StandardOutput;
             while (!Stdout.EndOfStream)
             {
                 string line = Stdout.ReadLine();
                 OutConsole(line);
             }
-            x264.WaitForExit();
+            medianoche.WaitForExit();
             // Close releases the process handle, as after each earlier step.
-            x264.Close();
+            medianoche.Close();
             if (!File.Exists(TEMP_PATH + "video.usm"))
             {
                 OutConsole("\r\nConversion to .usm failed!");
