@@ -603,10 +603,10 @@ namespace IAVT_Mod_Tools
 
         private void OutConsole(string output)
         {
-            InputBlock.AppendText(output + "\r\n");
-            InputBlock.Focus();
-            InputBlock.CaretIndex = InputBlock.Text.Length;
-            InputBlock.ScrollToEnd();
+            OutputBlock.AppendText(output + "\r\n");
+            OutputBlock.Focus();
+            OutputBlock.CaretIndex = OutputBlock.Text.Length;
+            OutputBlock.ScrollToEnd();
             // Pumps the dispatcher at background priority so the appended text is drawn before the
             // next blocking step. Every conversion runs on the UI thread, so without this the
             // output box would stay blank until the whole job ended.
