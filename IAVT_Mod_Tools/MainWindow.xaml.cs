@@ -617,34 +617,34 @@ namespace IAVT_Mod_Tools
         {
             // The pack folder is named after the video file, and the final message points to the
             // same folder.
-            string songName = Path.GetFileNameWithoutExtension(videoFile);
+            string packFolder = Path.GetFileNameWithoutExtension(videoFile);
 
-            CreateDirStructure(songName);
+            CreateDirStructure(packFolder);
             // The destinations are resolved under APP_PATH, where CreateDirStructure builds the
             // folders, not against the process's current directory.
-            songName = APP_PATH + songName;
-            File.Move(TEMP_PATH + "song_list_param.csv", songName + "\\resource\\common\\boot\\song_list_param.csv");
-            File.Move(TEMP_PATH + "song_list_param_nico.csv", songName + "\\resource\\common\\boot\\song_list_param_nico.csv");
-            File.Move(TEMP_PATH + "d2a_text_jp.u16", songName + "\\resource\\common\\d2anime\\d2a_text_jp.u16");
+            packFolder = APP_PATH + packFolder;
+            File.Move(TEMP_PATH + "song_list_param.csv", packFolder + "\\resource\\common\\boot\\song_list_param.csv");
+            File.Move(TEMP_PATH + "song_list_param_nico.csv", packFolder + "\\resource\\common\\boot\\song_list_param_nico.csv");
+            File.Move(TEMP_PATH + "d2a_text_jp.u16", packFolder + "\\resource\\common\\d2anime\\d2a_text_jp.u16");
             // Every file named with songid must already be in temp by this point. Any one missing
             // makes File.Move throw and stops the remaining moves.
-            File.Move(TEMP_PATH + "IA_PV_M" + songid + ".event", songName + "\\resource\\common\\event\\IA_PV_M" + songid + ".event");
-            File.Move(TEMP_PATH + "video.usm", songName + "\\resource\\common\\video\\IA_PV_M" + songid + ".usm");
-            File.Move(TEMP_PATH + "M" + songid + "_preview.awb", songName + "\\resource\\target\\psp2\\sound\\stream\\M" + songid + "_preview.awb");
-            File.Move(TEMP_PATH + "M" + songid + "_preview.acb", songName + "\\resource\\target\\psp2\\sound\\stream\\M" + songid + "_preview.acb");
-            File.Move(TEMP_PATH + "texture.gxt", songName + "\\resource\\target\\psp2\\texture\\M" + songid + ".gxt");
-            File.Move(TEMP_PATH + "M" + songid + "_D1_MID.txt", songName + "\\resource\\common\\songs\\M" + songid + "_D1_MID.txt");
-            File.Move(TEMP_PATH + "M" + songid + "_D2_MID.txt", songName + "\\resource\\common\\songs\\M" + songid + "_D2_MID.txt");
-            File.Move(TEMP_PATH + "M" + songid + "_D3_MID.txt", songName + "\\resource\\common\\songs\\M" + songid + "_D3_MID.txt");
-            File.Move(TEMP_PATH + "M" + songid + "_D1_CIR.txt", songName + "\\resource\\common\\songs\\M" + songid + "_D1_CIR.txt");
-            File.Move(TEMP_PATH + "M" + songid + "_D2_CIR.txt", songName + "\\resource\\common\\songs\\M" + songid + "_D2_CIR.txt");
-            File.Move(TEMP_PATH + "M" + songid + "_D3_CIR.txt", songName + "\\resource\\common\\songs\\M" + songid + "_D3_CIR.txt");
-            File.Move(TEMP_PATH + "M" + songid + "_D1_CRV.txt", songName + "\\resource\\common\\songs\\M" + songid + "_D1_CRV.txt");
-            File.Move(TEMP_PATH + "M" + songid + "_D2_CRV.txt", songName + "\\resource\\common\\songs\\M" + songid + "_D2_CRV.txt");
-            File.Move(TEMP_PATH + "M" + songid + "_D3_CRV.txt", songName + "\\resource\\common\\songs\\M" + songid + "_D3_CRV.txt");
-            File.Move(TEMP_PATH + "M" + songid + "_D1_TRD.txt", songName + "\\resource\\common\\songs\\M" + songid + "_D1_TRD.txt");
-            File.Move(TEMP_PATH + "M" + songid + "_D2_TRD.txt", songName + "\\resource\\common\\songs\\M" + songid + "_D2_TRD.txt");
-            File.Move(TEMP_PATH + "M" + songid + "_D3_TRD.txt", songName + "\\resource\\common\\songs\\M" + songid + "_D3_TRD.txt");
+            File.Move(TEMP_PATH + "IA_PV_M" + songid + ".event", packFolder + "\\resource\\common\\event\\IA_PV_M" + songid + ".event");
+            File.Move(TEMP_PATH + "video.usm", packFolder + "\\resource\\common\\video\\IA_PV_M" + songid + ".usm");
+            File.Move(TEMP_PATH + "M" + songid + "_preview.awb", packFolder + "\\resource\\target\\psp2\\sound\\stream\\M" + songid + "_preview.awb");
+            File.Move(TEMP_PATH + "M" + songid + "_preview.acb", packFolder + "\\resource\\target\\psp2\\sound\\stream\\M" + songid + "_preview.acb");
+            File.Move(TEMP_PATH + "texture.gxt", packFolder + "\\resource\\target\\psp2\\texture\\M" + songid + ".gxt");
+            File.Move(TEMP_PATH + "M" + songid + "_D1_MID.txt", packFolder + "\\resource\\common\\songs\\M" + songid + "_D1_MID.txt");
+            File.Move(TEMP_PATH + "M" + songid + "_D2_MID.txt", packFolder + "\\resource\\common\\songs\\M" + songid + "_D2_MID.txt");
+            File.Move(TEMP_PATH + "M" + songid + "_D3_MID.txt", packFolder + "\\resource\\common\\songs\\M" + songid + "_D3_MID.txt");
+            File.Move(TEMP_PATH + "M" + songid + "_D1_CIR.txt", packFolder + "\\resource\\common\\songs\\M" + songid + "_D1_CIR.txt");
+            File.Move(TEMP_PATH + "M" + songid + "_D2_CIR.txt", packFolder + "\\resource\\common\\songs\\M" + songid + "_D2_CIR.txt");
+            File.Move(TEMP_PATH + "M" + songid + "_D3_CIR.txt", packFolder + "\\resource\\common\\songs\\M" + songid + "_D3_CIR.txt");
+            File.Move(TEMP_PATH + "M" + songid + "_D1_CRV.txt", packFolder + "\\resource\\common\\songs\\M" + songid + "_D1_CRV.txt");
+            File.Move(TEMP_PATH + "M" + songid + "_D2_CRV.txt", packFolder + "\\resource\\common\\songs\\M" + songid + "_D2_CRV.txt");
+            File.Move(TEMP_PATH + "M" + songid + "_D3_CRV.txt", packFolder + "\\resource\\common\\songs\\M" + songid + "_D3_CRV.txt");
+            File.Move(TEMP_PATH + "M" + songid + "_D1_TRD.txt", packFolder + "\\resource\\common\\songs\\M" + songid + "_D1_TRD.txt");
+            File.Move(TEMP_PATH + "M" + songid + "_D2_TRD.txt", packFolder + "\\resource\\common\\songs\\M" + songid + "_D2_TRD.txt");
+            File.Move(TEMP_PATH + "M" + songid + "_D3_TRD.txt", packFolder + "\\resource\\common\\songs\\M" + songid + "_D3_TRD.txt");
             // CreateDirectory returns the existing folder, or recreates a missing one, so Clean
             // always gets a valid DirectoryInfo.
             Ext.Clean(Directory.CreateDirectory(TEMP_PATH));
