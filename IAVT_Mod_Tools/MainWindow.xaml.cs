@@ -141,11 +141,11 @@ namespace IAVT_Mod_Tools
             at9.StartInfo.FileName = Properties.Settings.Default.at9toolPath;
             if (loop)
             {
-                at9.StartInfo.Arguments = "-e -br 144 -wholeloop \"" + filename + "\" \"" + APP_PATH + "temp\\audio.at9\"";
+                at9.StartInfo.Arguments = "-e -br 144 -wholeloop \"" + filename + "\" \"" + TEMP_PATH + "audio.at9\"";
             }
             else
             {
-                at9.StartInfo.Arguments = "-e -br 144 \"" + filename + "\" \"" + APP_PATH + "temp\\audio.at9\"";
+                at9.StartInfo.Arguments = "-e -br 144 \"" + filename + "\" \"" + TEMP_PATH + "audio.at9\"";
             }
             at9.Start();
 
@@ -193,12 +193,12 @@ namespace IAVT_Mod_Tools
             at9.StartInfo.FileName = Properties.Settings.Default.at9toolPath;
             if (loop)
             {
-                at9.StartInfo.Arguments = "-e -br 144 -wholeloop \"" + filename + "\" \"" + APP_PATH + "temp\\audio.at9\"";
+                at9.StartInfo.Arguments = "-e -br 144 -wholeloop \"" + filename + "\" \"" + TEMP_PATH + "audio.at9\"";
                 output = TEMP_PATH + "M" + songid + "_preview.awb";
             }
             else
             {
-                at9.StartInfo.Arguments = "-e -br 144 \"" + filename + "\" \"" + APP_PATH + "temp\\audio.at9\"";
+                at9.StartInfo.Arguments = "-e -br 144 \"" + filename + "\" \"" + TEMP_PATH + "audio.at9\"";
                 output = TEMP_PATH + "M" + songid + ".awb";
             }
 
